@@ -67,7 +67,7 @@ namespace KSoTipvaBD.Tests
 
             KSoTipva unreachable = new KSoTipva();
             unreachable.Set_Appserver("127.0.0.1", AppServerFixture.FreePort().ToString());
-            Assert.Equal(0, unreachable.ProgramLogin(new object[] { "ana", "secreto" }, out dataOut, out txtError));
+            Assert.Equal(1, unreachable.ProgramLogin(new object[] { "ana", "secreto" }, out dataOut, out txtError));
             Assert.Equal(0, dataOut);
             Assert.Contains("127.0.0.1", txtError);
         }
@@ -199,6 +199,11 @@ namespace KSoTipvaBD.Tests
             server.Restart();
             COMException ex = Assert.Throws<COMException>(() => kso.Generic(new object[] { 1 }, out dataOut));
             Assert.EndsWith("El tiempo de inactividad ha sido superado, por favor ingrese nuevamente", ex.Message);
+
+            //Sin servidor el nuevo ingreso falla y la llamada no se repite
+            kso.Set_Appserver("127.0.0.1", AppServerFixture.FreePort().ToString());
+            ex = Assert.Throws<COMException>(() => kso.EjecutarSQL(new object[] { "SELECT 3" }, out dataOut, out error));
+            Assert.Contains("127.0.0.1", ex.Message);
         }
 
         [Fact]
