@@ -434,8 +434,7 @@ namespace KSoTipvaBD
             try
             {
                 object[] arrayParams = (object[])(pDataIN);
-                int iReturn = com.GenerarRMT(arrayParams);
-                return iReturn;
+                return com.GenerarRMT(arrayParams);
             }
             catch (FaultException ex)
             {
